@@ -128,7 +128,7 @@ public sealed class RelayPackageClient
         var package = new RelayPackage(
             Id: null,
             BlindInboxId: blindInboxId,
-            EncryptedPackage: encrypted,
+            Package: encrypted,
             CreatedUtc: null,
             ExpiresUtc: null,
             OpaqueTags: opaqueTags);
