@@ -94,7 +94,7 @@ public sealed class RelayPackageClient
         ArgumentNullException.ThrowIfNull(relayBaseUrl);
         ArgumentNullException.ThrowIfNull(package);
 
-        var response = await _httpClient.PostAsJsonAsync(new Uri(relayBaseUrl, "/api/packages"), package, cancellationToken);
+        using var response = await _httpClient.PostAsJsonAsync(new Uri(relayBaseUrl, "/api/packages"), package, cancellationToken);
         // Throws before reading the body, so an error payload is never parsed as a RelayPackage.
         response.EnsureSuccessStatusCode();
         // The relay's echoed package is returned, not the one sent, so server-assigned fields such
