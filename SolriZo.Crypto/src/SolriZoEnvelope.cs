@@ -37,11 +37,7 @@ public sealed record SenderKeyPair(string KeyId, ECDsa PrivateKey)
 
 public sealed record RecipientKeyPair(string KeyId, RSA PrivateKey)
 {
-    public static RecipientKeyPair Create(string keyId, int keySizeBits = 3072)
-    {
-        var rsa = RSA.Create(keySizeBits);
-        return new RecipientKeyPair(keyId, rsa);
-    }
+    public static RecipientKeyPair Create(string keyId, int keySizeBits = 3072) => new(keyId, RSA.Create(keySizeBits));
 
     public RSA ExportPublicKey()
     {
